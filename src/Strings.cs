@@ -61,6 +61,32 @@ namespace ParameterExchange
         public const string StatusNoPresets = "No saved presets yet. Save one first with \"Save preset\".";
         public const string PresetUnnamed = "A preset needs a name.";
 
+        public const string WindowTitle = "Parameter Exchange";
+        public const string HeaderEyebrow = "PARAMETER EXCHANGE";
+        public const string CategoriesEyebrow = "1 · CATEGORIES";
+        public const string ParametersEyebrow = "2 · PARAMETERS";
+        public const string PreviewEyebrow = "3 · PREVIEW";
+        public const string FilterEyebrow = "ROW FILTER";
+        public const string ActiveViewOnlyLabel = "Active view only";
+        public const string ReloadCategoriesButton = "Reload";
+        public const string ParameterSearchToolTip = "Type part of a parameter name to narrow the list.";
+        public const string ShowInstanceLabel = "Instance";
+        public const string ShowTypeLabel = "Type";
+        public const string HideReadOnlyLabel = "Hide read-only";
+        public const string SelectAllButton = "Select all";
+        public const string ClearButton = "Clear";
+        public const string FilterParameterToolTip = "Export only the elements whose value of this parameter contains the text.";
+        public const string FilterContainsToolTip = "Text the parameter value must contain; leave empty to keep every element.";
+        public const string SavePresetButton = "Save preset";
+        public const string LoadPresetButton = "Load preset";
+        public const string RefreshPreviewButton = "Refresh preview";
+        public const string PresetNameTitle = "Save preset";
+        public const string PresetNamePrompt = "PRESET NAME";
+        public const string PresetPickerTitle = "Load preset";
+        public const string PresetPickerPrompt = "SAVED PRESETS";
+        public const string OkButton = "OK";
+        public const string CancelButton = "Cancel";
+
         public const string ConfirmTitle = "Apply changes?";
         public const string ConfirmApply = "Apply to the model";
         public const string ConfirmCancel = "Cancel and review the report";
@@ -147,6 +173,8 @@ namespace ParameterExchange
         public const string TransactionName = "Import parameters from Excel";
 
         public static string RibbonSetupFailed(string detail) => F("Could not build the ribbon: {0}", detail);
+
+        public static string PreviewRows(int count) => F("{0:N0} rows", count);
 
         public static string StatusCategoriesFound(int count) =>
             F("{0} categories contain elements. Select one to see its parameters.", count);

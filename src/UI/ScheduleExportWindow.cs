@@ -18,13 +18,6 @@ namespace ParameterExchange.UI
     {
         private readonly ScheduleExportViewModel _viewModel;
 
-        /// <summary>
-        /// These two fields are assigned in BuildStatusBar and stay null until the layout is built.
-        /// The property-changed handler relies on them being set.
-        /// </summary>
-        private Border _statusStripe;
-        private ProgressBar _progress;
-
         public ScheduleExportWindow(UIDocument uiDoc, Entitlement entitlement)
         {
             _viewModel = new ScheduleExportViewModel(uiDoc, entitlement);
@@ -44,8 +37,6 @@ namespace ParameterExchange.UI
             FontFamily = new FontFamily("Segoe UI");
             FontSize = 12;
 
-            // Build the layout only after _viewModel is assigned, because BuildStatusBar
-            // subscribes to it and reads its StatusKind.
             Content = BuildLayout();
             Loaded += OnLoaded;
         }
@@ -75,7 +66,7 @@ namespace ParameterExchange.UI
             root.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto }); // options
             root.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto }); // status
 
-            UIElement header = BuildHeader();
+            UIElement header = BuildHeader("SCHEDULE EXPORT");
             Grid.SetRow(header, 0);
             root.Children.Add(header);
 
@@ -83,7 +74,7 @@ namespace ParameterExchange.UI
             Grid.SetRow(picker, 1);
             root.Children.Add(picker);
 
-            UIElement results = BuildResultsPanel();
+            UIElement results = BuildResultsPanel(_viewModel.SelectElementCommand);
             Grid.SetRow(results, 2);
             root.Children.Add(results);
 
@@ -98,12 +89,12 @@ namespace ParameterExchange.UI
             return root;
         }
 
-        private UIElement BuildHeader()
+        internal static UIElement BuildHeader(string eyebrow)
         {
             var inner = new StackPanel { Margin = new Thickness(16, 12, 16, 12) };
             inner.Children.Add(new TextBlock
             {
-                Text = "SCHEDULE EXPORT",
+                Text = eyebrow,
                 Foreground = HeaderText,
                 FontSize = 10.5,
                 FontWeight = FontWeights.SemiBold,
@@ -210,7 +201,7 @@ namespace ParameterExchange.UI
             return new DataTemplate { VisualTree = stack };
         }
 
-        private UIElement BuildResultsPanel()
+        internal static UIElement BuildResultsPanel(ICommand selectCommand)
         {
             var tabs = new TabControl
             {
@@ -218,17 +209,17 @@ namespace ParameterExchange.UI
                 BorderBrush = Line,
             };
             tabs.Items.Add(new TabItem { Header = "Preview", Content = BuildPreviewGrid() });
-            tabs.Items.Add(new TabItem { Header = "Changes", Content = BuildChangesGrid() });
+            tabs.Items.Add(new TabItem { Header = "Changes", Content = BuildChangesGrid(selectCommand) });
             // The tab order is Preview, Changes, Report. The Changes and Report grids both jump to
             // elements on double-click.
-            tabs.Items.Add(new TabItem { Header = "Report", Content = BuildIssuesGrid() });
+            tabs.Items.Add(new TabItem { Header = "Report", Content = BuildIssuesGrid(selectCommand) });
 
             var card = Card(tabs);
             card.Margin = new Thickness(12);
             return card;
         }
 
-        private UIElement BuildPreviewGrid()
+        private static UIElement BuildPreviewGrid()
         {
             var grid = BaseGrid();
             // Overrides the BaseGrid default, because the preview's columns come from whatever
@@ -241,7 +232,7 @@ namespace ParameterExchange.UI
             return grid;
         }
 
-        private UIElement BuildChangesGrid()
+        private static UIElement BuildChangesGrid(ICommand selectCommand)
         {
             var grid = BaseGrid();
             grid.Columns.Add(TextColumn("Id", "ElementId", width: 80));
@@ -253,11 +244,11 @@ namespace ParameterExchange.UI
             // Double-clicking a header or empty area leaves SelectedItem null or stale.
             // RunSelectCommand ignores null, and the command's CanExecute decides for any other
             // row.
-            grid.MouseDoubleClick += (s, e) => RunSelectCommand(grid.SelectedItem);
+            grid.MouseDoubleClick += (s, e) => RunSelectCommand(selectCommand, grid.SelectedItem);
             return grid;
         }
 
-        private UIElement BuildIssuesGrid()
+        private static UIElement BuildIssuesGrid(ICommand selectCommand)
         {
             var grid = BaseGrid();
             grid.Columns.Add(new DataGridTextColumn
@@ -273,20 +264,20 @@ namespace ParameterExchange.UI
             grid.SetBinding(ItemsControl.ItemsSourceProperty, new Binding("Issues"));
 
             // Double-clicking an issue selects the element it concerns.
-            grid.MouseDoubleClick += (s, e) => RunSelectCommand(grid.SelectedItem);
+            grid.MouseDoubleClick += (s, e) => RunSelectCommand(selectCommand, grid.SelectedItem);
             return grid;
         }
 
-        private void RunSelectCommand(object row)
+        private static void RunSelectCommand(ICommand selectCommand, object row)
         {
             // A null row means nothing is selected, so there is nothing to jump to.
             if (row == null) return;
             // CanExecute is checked first so rows the command rejects are ignored quietly instead
             // of executing.
-            if (_viewModel.SelectElementCommand.CanExecute(row)) _viewModel.SelectElementCommand.Execute(row);
+            if (selectCommand.CanExecute(row)) selectCommand.Execute(row);
         }
 
-        private static DataGrid BaseGrid()
+        internal static DataGrid BaseGrid()
         {
             // All three result grids are read-only and virtualized, so large schedules scroll
             // without creating a visual element for every row and column.
@@ -316,7 +307,7 @@ namespace ParameterExchange.UI
             };
         }
 
-        private UIElement BuildOptions()
+        internal static UIElement BuildOptions()
         {
             var row = new WrapPanel { Margin = new Thickness(16, 8, 16, 8) };
             // Every box but the last keeps a 14-pixel right margin to space the options, and the
@@ -342,18 +333,15 @@ namespace ParameterExchange.UI
             };
         }
 
-        private UIElement BuildStatusBar()
+        internal static UIElement BuildStatusBar()
         {
             var outer = new DockPanel();
 
             // Left stripe reflects the operation kind.
-            _statusStripe = new Border
-            {
-                Width = 4,
-                Background = Neutral,
-            };
-            DockPanel.SetDock(_statusStripe, Dock.Left);
-            outer.Children.Add(_statusStripe);
+            var statusStripe = new Border { Width = 4 };
+            statusStripe.SetBinding(Border.BackgroundProperty, new Binding("StatusKind") { Converter = new StatusKindToBrushConverter() });
+            DockPanel.SetDock(statusStripe, Dock.Left);
+            outer.Children.Add(statusStripe);
 
             var content = new Grid { Background = Surface };
             // This fixed 3-pixel row matches the progress bar height, so showing or hiding the bar
@@ -361,21 +349,23 @@ namespace ParameterExchange.UI
             content.RowDefinitions.Add(new RowDefinition { Height = new GridLength(3) });
             content.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
 
-            _progress = new ProgressBar
+            var progress = new ProgressBar
             {
                 Height = 3,
                 BorderThickness = new Thickness(0),
                 Background = Brushes.Transparent,
                 Foreground = Accent,
                 Maximum = 100,
-                Visibility = Visibility.Collapsed,
             };
             // OneWay means the bar only displays progress and never writes back. With Maximum at
             // 100, ProgressValue is read as a percentage, and RangeBase clamps values outside
             // 0–100.
-            _progress.SetBinding(RangeBase.ValueProperty, new Binding("ProgressValue") { Mode = BindingMode.OneWay });
-            Grid.SetRow(_progress, 0);
-            content.Children.Add(_progress);
+            progress.SetBinding(RangeBase.ValueProperty, new Binding("ProgressValue") { Mode = BindingMode.OneWay });
+            progress.SetBinding(ProgressBar.IsIndeterminateProperty, new Binding("ProgressIndeterminate") { Mode = BindingMode.OneWay });
+            // The bar shows only while the view model is busy.
+            progress.SetBinding(VisibilityProperty, new Binding("IsBusy") { Converter = new BooleanToVisibilityConverter() });
+            Grid.SetRow(progress, 0);
+            content.Children.Add(progress);
 
             var inner = new Grid { Margin = new Thickness(14, 10, 14, 10) };
             inner.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
@@ -432,19 +422,13 @@ namespace ParameterExchange.UI
             };
             // IsCancel also routes the Escape key to this button, so Escape closes the window
             // through the same handler.
-            close.Click += (s, e) => Close();
+            close.Click += (s, e) => Window.GetWindow(close).Close();
             buttons.Children.Add(close);
 
             Grid.SetColumn(buttons, 1);
             inner.Children.Add(buttons);
             Grid.SetRow(inner, 1);
             content.Children.Add(inner);
-
-            // Wire the stripe and progress bar to the view model.
-            _viewModel.PropertyChanged += OnViewModelPropertyChanged;
-            // Apply the current kind once right away, because the handler reacts only to later
-            // changes. Otherwise the stripe would stay Neutral until the first StatusKind change.
-            ApplyStatusKind();
 
             outer.Children.Add(content);
             return new Border
@@ -455,32 +439,10 @@ namespace ParameterExchange.UI
             };
         }
 
-        private void OnViewModelPropertyChanged(object sender, System.ComponentModel.PropertyChangedEventArgs e)
-        {
-            // Property names are compared as literal strings, so renaming StatusKind or IsBusy in
-            // the view model silently stops the stripe and progress bar from updating.
-            if (e.PropertyName == "StatusKind") { ApplyStatusKind(); return; }
-            if (e.PropertyName == "IsBusy")
-                _progress.Visibility = _viewModel.IsBusy ? Visibility.Visible : Visibility.Collapsed;
-        }
-
-        private void ApplyStatusKind()
-        {
-            // Any value not listed here, including null, falls back to the Neutral stripe.
-            switch (_viewModel.StatusKind)
-            {
-                case "Busy": _statusStripe.Background = Accent; break;
-                case "Success": _statusStripe.Background = Success; break;
-                case "Warning": _statusStripe.Background = Warning; break;
-                case "Error": _statusStripe.Background = Danger; break;
-                default: _statusStripe.Background = Neutral; break;
-            }
-        }
-
         // ========================================================================
         // Shared building blocks
         // ========================================================================
-        private static Border Card(UIElement content)
+        internal static Border Card(UIElement content)
         {
             return new Border
             {
@@ -492,7 +454,7 @@ namespace ParameterExchange.UI
             };
         }
 
-        private static TextBlock Eyebrow(string text)
+        internal static TextBlock Eyebrow(string text)
         {
             return new TextBlock
             {
@@ -505,7 +467,7 @@ namespace ParameterExchange.UI
             };
         }
 
-        private CheckBox BoundCheckBox(string label, string path, Thickness margin)
+        internal static CheckBox BoundCheckBox(string label, string path, Thickness margin)
         {
             var box = new CheckBox
             {
@@ -520,7 +482,7 @@ namespace ParameterExchange.UI
             return box;
         }
 
-        private static Button HeaderlessButton(string label, string commandPath)
+        internal static Button HeaderlessButton(string label, string commandPath)
         {
             var button = new Button
             {
@@ -541,18 +503,18 @@ namespace ParameterExchange.UI
         // ========================================================================
         // Palette
         // ========================================================================
-        private static readonly Brush Accent = Frozen(31, 78, 121);
-        private static readonly Brush Ink = Frozen(27, 43, 52);
-        private static readonly Brush Muted = Frozen(95, 107, 114);
-        private static readonly Brush Line = Frozen(216, 220, 224);
-        private static readonly Brush Canvas = Frozen(245, 246, 247);
-        private static readonly Brush Surface = Brushes.White;
-        private static readonly Brush Faint = Frozen(138, 149, 155);
-        private static readonly Brush HeaderText = Frozen(143, 166, 180);
-        private static readonly Brush Success = Frozen(46, 125, 50);
-        private static readonly Brush Warning = Frozen(178, 107, 0);
-        private static readonly Brush Danger = Frozen(179, 38, 30);
-        private static readonly Brush Neutral = Frozen(195, 203, 208);
+        internal static readonly Brush Accent = Frozen(31, 78, 121);
+        internal static readonly Brush Ink = Frozen(27, 43, 52);
+        internal static readonly Brush Muted = Frozen(95, 107, 114);
+        internal static readonly Brush Line = Frozen(216, 220, 224);
+        internal static readonly Brush Canvas = Frozen(245, 246, 247);
+        internal static readonly Brush Surface = Brushes.White;
+        internal static readonly Brush Faint = Frozen(138, 149, 155);
+        internal static readonly Brush HeaderText = Frozen(143, 166, 180);
+        internal static readonly Brush Success = Frozen(46, 125, 50);
+        internal static readonly Brush Warning = Frozen(178, 107, 0);
+        internal static readonly Brush Danger = Frozen(179, 38, 30);
+        internal static readonly Brush Neutral = Frozen(195, 203, 208);
 
         private static readonly DependencyProperty ToggleButtonIsCheckedProperty = ToggleButton.IsCheckedProperty;
         private static readonly DependencyProperty ButtonBase_CommandProperty = ButtonBase.CommandProperty;
@@ -563,12 +525,34 @@ namespace ParameterExchange.UI
         /// Frozen brushes cannot change, so the static palette can be shared by every window and
         /// thread.
         /// </summary>
-        private static SolidColorBrush Frozen(byte r, byte g, byte b)
+        internal static SolidColorBrush Frozen(byte r, byte g, byte b)
         {
             var brush = new SolidColorBrush(Color.FromRgb(r, g, b));
             brush.Freeze();
             return brush;
         }
+    }
+
+    /// <summary>
+    /// The status stripe's colour for a view model's StatusKind. Any value not listed here,
+    /// including null, falls back to the Neutral stripe.
+    /// </summary>
+    internal sealed class StatusKindToBrushConverter : IValueConverter
+    {
+        public object Convert(object value, Type targetType, object parameter, System.Globalization.CultureInfo culture)
+        {
+            switch (value as string)
+            {
+                case "Busy": return ScheduleExportWindow.Accent;
+                case "Success": return ScheduleExportWindow.Success;
+                case "Warning": return ScheduleExportWindow.Warning;
+                case "Error": return ScheduleExportWindow.Danger;
+                default: return ScheduleExportWindow.Neutral;
+            }
+        }
+
+        public object ConvertBack(object value, Type targetType, object parameter, System.Globalization.CultureInfo culture)
+        { throw new NotSupportedException(); }
     }
 
     internal sealed class EmptyToCollapsedConverter : IValueConverter
