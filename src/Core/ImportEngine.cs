@@ -80,18 +80,18 @@ namespace ParameterExchange.Core
                 ? null
                 : ParameterAccessor.Find(ParameterAccessor.Host(_doc, element, descriptor.Scope), descriptor.Key);
             string name = descriptor != null ? descriptor.Name : key;
+            object current = ParameterAccessor.ReadForExcel(parameter);
+            object baseline = null;
+            bool hasBaseline = row.Baseline != null && row.Baseline.TryGetValue(key, out baseline);
+            // With a baseline, a cell equal to it was not edited; without one, a cell equal to the
+            // model has nothing to change. So a blank cell in another category's column is no issue.
+            if (ParameterAccessor.AreEquivalent(cell, hasBaseline ? baseline : current)) return;
+
             if (parameter == null)
             {
                 result.Issues.Add(ValidationIssue.Warning(sheet.SheetName, row.ExcelRow, elementRef, name, Strings.IssueParameterMissing));
                 return;
             }
-
-            object current = ParameterAccessor.ReadForExcel(parameter);
-            object baseline = null;
-            bool hasBaseline = row.Baseline != null && row.Baseline.TryGetValue(key, out baseline);
-            // With a baseline, a cell equal to it was not edited; without one, a cell equal to the
-            // model has nothing to change.
-            if (ParameterAccessor.AreEquivalent(cell, hasBaseline ? baseline : current)) return;
 
             if (parameter.IsReadOnly)
             {
