@@ -16,7 +16,8 @@ namespace ParameterExchange.Core
 
         /// <summary>The add-in's own folder under the user's application data.</summary>
         public static string Folder =>
-            Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "ParameterExchange");
+            Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.Create),
+                         "ParameterExchange");
 
         public static string FilePath => Path.Combine(Folder, "presets.json");
 
