@@ -1,5 +1,4 @@
 using System;
-using System.Runtime.CompilerServices;
 using System.Windows.Interop;
 using Autodesk.Revit.Attributes;
 using Autodesk.Revit.DB;
@@ -45,7 +44,6 @@ namespace ParameterExchange
         /// <summary>Shows the command's window modally, owned by Revit's main window.</summary>
         protected abstract void Open(UIDocument uiDoc, Entitlement entitlement, IntPtr revitWindow);
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         protected static void ShowModal(System.Windows.Window window, IntPtr revitWindow)
         {
             new WindowInteropHelper(window) { Owner = revitWindow };
