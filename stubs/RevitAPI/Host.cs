@@ -42,10 +42,8 @@ namespace Autodesk.Revit.UI.Selection
 
     public class Selection
     {
-        private List<ElementId> _ids = new List<ElementId>();
-
-        public ICollection<ElementId> GetElementIds() => _ids.ToList();
-        public void SetElementIds(ICollection<ElementId> elementIds) => _ids = elementIds.ToList();
+        /// <summary>Revit highlights the elements; nothing shows a selection here.</summary>
+        public void SetElementIds(ICollection<ElementId> elementIds) { }
     }
 }
 
@@ -82,7 +80,6 @@ namespace Autodesk.Revit.UI
         public UIApplication(UIDocument activeUIDocument) { ActiveUIDocument = activeUIDocument; }
 
         public UIDocument ActiveUIDocument { get; }
-        public ApplicationServices.Application Application { get; } = new ApplicationServices.Application();
         /// <summary>Revit's main window; there is none here.</summary>
         public IntPtr MainWindowHandle => IntPtr.Zero;
     }
@@ -171,10 +168,9 @@ namespace Autodesk.Revit.UI
         public string LongDescription { get; set; }
     }
 
-    public enum TaskDialogResult { None = 0, Ok = 1, Cancel = 2, Close = 8, CommandLink1 = 1001, CommandLink2 = 1002 }
+    public enum TaskDialogResult { Close = 8, CommandLink1 = 1001 }
 
-    [Flags]
-    public enum TaskDialogCommonButtons { None = 0, Ok = 1, Cancel = 8, Close = 32 }
+    public enum TaskDialogCommonButtons { None = 0 }
 
     public enum TaskDialogCommandLinkId { CommandLink1 = 1001, CommandLink2 = 1002 }
 

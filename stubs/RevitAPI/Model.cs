@@ -30,8 +30,6 @@ namespace Autodesk.Revit.DB
         OST_Windows = -2000014,
         OST_Doors = -2000023,
         OST_GenericAnnotation = -2000150,
-        OST_Levels = -2000240,
-        OST_Materials = -2000700,
     }
 
     public enum BuiltInParameter
@@ -46,7 +44,7 @@ namespace Autodesk.Revit.DB
         DOOR_WIDTH = -1001305,
     }
 
-    public enum CategoryType { Invalid, Model, Annotation, Internal }
+    public enum CategoryType { Model, Annotation, Internal }
 
     public sealed class Category
     {
@@ -152,10 +150,7 @@ namespace Autodesk.Revit.DB
         public Transaction(Document document, string name)
         {
             _document = document;
-            Name = name;
         }
-
-        public string Name { get; }
 
         public TransactionStatus Start()
         {

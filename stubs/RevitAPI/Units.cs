@@ -43,8 +43,7 @@ namespace Autodesk.Revit.DB
         public static ForgeTypeId Degrees { get; } = new ForgeTypeId("autodesk.unit.unit:degrees-1.0.1");
     }
 
-    /// <summary>The project's display unit for each spec; millimetres, square metres and degrees
-    /// until set otherwise.</summary>
+    /// <summary>The project's display unit for each spec: millimetres, square metres and degrees.</summary>
     public class Units
     {
         private readonly Dictionary<ForgeTypeId, ForgeTypeId> _display = new Dictionary<ForgeTypeId, ForgeTypeId>
@@ -56,8 +55,6 @@ namespace Autodesk.Revit.DB
 
         public ForgeTypeId GetUnitTypeId(ForgeTypeId spec) =>
             spec != null && _display.TryGetValue(spec, out var unit) ? unit : new ForgeTypeId();
-
-        public void SetUnitTypeId(ForgeTypeId spec, ForgeTypeId unit) => _display[spec] = unit;
     }
 
     internal sealed class UnitInfo

@@ -41,7 +41,6 @@ namespace Autodesk.Revit.DB
             Element element = ShownElements().ElementAt(row - 1);
             switch (field.FieldType)
             {
-                case ScheduleFieldType.Count: return "1";
                 case ScheduleFieldType.Instance: return ParameterOf(element, field.ParameterId)?.AsValueText() ?? "";
                 case ScheduleFieldType.ElementType:
                     return ParameterOf(Document.GetElement(element.GetTypeId()), field.ParameterId)?.AsValueText() ?? "";
@@ -60,7 +59,7 @@ namespace Autodesk.Revit.DB
         }
     }
 
-    public enum ScheduleFieldType { Instance, ElementType, Count, CalculatedField, CombinedParameterField }
+    public enum ScheduleFieldType { Instance, ElementType, CalculatedField, CombinedParameterField }
 
     public sealed class ScheduleFieldId
     {
@@ -117,7 +116,7 @@ namespace Autodesk.Revit.DB
         public string GetName() => _name;
     }
 
-    public enum SectionType { None = -1, Header, Body }
+    public enum SectionType { Header, Body }
 
     public class TableData
     {
