@@ -208,7 +208,7 @@ namespace ParameterExchange.Core
                 return true;
             }
             // Numeric text also counts, so a cell holding the text "2.50" equals a stored 2.5.
-            return v is string s && double.TryParse(s, NumberStyles.Any, CultureInfo.InvariantCulture, out result);
+            return v is string s && double.TryParse(s, NumberStyles.Any & ~NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out result);
         }
 
         // ---------------------------------------------------------------- write
@@ -302,7 +302,7 @@ namespace ParameterExchange.Core
             }
 
             double d;
-            if (!double.TryParse(text, NumberStyles.Any, CultureInfo.InvariantCulture, out d))
+            if (!double.TryParse(text, NumberStyles.Any & ~NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out d))
             {
                 error = Strings.WriteExpectedInteger(text);
                 return false;
@@ -327,7 +327,7 @@ namespace ParameterExchange.Core
             {
                 display = ll;
             }
-            else if (!double.TryParse(text, NumberStyles.Any, CultureInfo.InvariantCulture, out display))
+            else if (!double.TryParse(text, NumberStyles.Any & ~NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out display))
             {
                 // Not a bare number: "35 mm" or "30°" typed by hand. Try Revit's own
                 // unit parser since that is what the user sees in the field.

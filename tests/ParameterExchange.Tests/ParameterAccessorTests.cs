@@ -66,6 +66,9 @@ public class ParameterAccessorTests
         Assert.Null(Write(_model.Panels, 3.5));
         Assert.Equal(4, P(_model.Panels).AsInteger());
         Assert.Equal(Strings.WriteExpectedInteger("many"), Write(_model.Panels, "many"));
+        Assert.Equal(Strings.WriteExpectedInteger("1,5"), Write(_model.Panels, "1,5"));
+        Assert.Equal(4, P(_model.Panels).AsInteger());
+        Assert.False(ParameterAccessor.AreEquivalent("0,4", 4L));
     }
 
     [Fact]
@@ -80,6 +83,8 @@ public class ParameterAccessorTests
         Assert.Equal(1200 / 304.8, P(_model.Length).AsDouble(), 9);
         Assert.Equal(Strings.WriteUnreadableNumber("long"), Write(_model.Length, "long"));
         Assert.Equal(Strings.WriteUnreadableNumber("3 kg"), Write(_model.Length, "3 kg"));
+        Assert.Equal(Strings.WriteUnreadableNumber("2,5"), Write(_model.Length, "2,5"));
+        Assert.Equal(1200 / 304.8, P(_model.Length).AsDouble(), 9);
     }
 
     [Fact]
