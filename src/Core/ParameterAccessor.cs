@@ -185,6 +185,12 @@ namespace ParameterExchange.Core
                                  StringComparison.Ordinal);
         }
 
+        /// <summary>
+        /// How number text is read: a comma is no thousands separator, so "2,5" is refused rather
+        /// than read as 25.
+        /// </summary>
+        private const NumberStyles TypedNumber = NumberStyles.Any & ~NumberStyles.AllowThousands;
+
         private static bool TryAsDouble(object v, out double result)
         {
             result = 0.0;
@@ -208,7 +214,7 @@ namespace ParameterExchange.Core
                 return true;
             }
             // Numeric text also counts, so a cell holding the text "2.50" equals a stored 2.5.
-            return v is string s && double.TryParse(s, NumberStyles.Any & ~NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out result);
+            return v is string s && double.TryParse(s, TypedNumber, CultureInfo.InvariantCulture, out result);
         }
 
         // ---------------------------------------------------------------- write
@@ -302,7 +308,7 @@ namespace ParameterExchange.Core
             }
 
             double d;
-            if (!double.TryParse(text, NumberStyles.Any & ~NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out d))
+            if (!double.TryParse(text, TypedNumber, CultureInfo.InvariantCulture, out d))
             {
                 error = Strings.WriteExpectedInteger(text);
                 return false;
@@ -327,7 +333,7 @@ namespace ParameterExchange.Core
             {
                 display = ll;
             }
-            else if (!double.TryParse(text, NumberStyles.Any & ~NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out display))
+            else if (!double.TryParse(text, TypedNumber, CultureInfo.InvariantCulture, out display))
             {
                 // Not a bare number: "35 mm" or "30°" typed by hand. Try Revit's own
                 // unit parser since that is what the user sees in the field.
