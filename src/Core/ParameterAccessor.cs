@@ -17,10 +17,10 @@ namespace ParameterExchange.Core
         /// The words used for Yes/No parameters. Export and import both use these,
         /// so a spreadsheet reads the same way in both directions.
         /// </summary>
-        public static string YesText { get { return "Yes"; } }
+        public static string YesText { get { return Strings.Yes; } }
 
         /// <summary>Display text for a Yes/No parameter whose underlying value is zero.</summary>
-        public static string NoText { get { return "No"; } }
+        public static string NoText { get { return Strings.No; } }
 
         // ---------------------------------------------------------------- find
 
@@ -225,12 +225,12 @@ namespace ParameterExchange.Core
 
             if (p == null)
             {
-                error = "Parameter is not present on the element.";
+                error = Strings.WriteParameterMissing;
                 return false;
             }
             if (p.IsReadOnly)
             {
-                error = "Parameter is read-only.";
+                error = Strings.WriteReadOnly;
                 return false;
             }
 
@@ -243,7 +243,7 @@ namespace ParameterExchange.Core
                 switch (p.StorageType)
                 {
                     case StorageType.String:
-                        return p.Set(text) || Fail(out error, "Revit rejected the text value.");
+                        return p.Set(text) || Fail(out error, Strings.WriteRejectedText);
 
                     case StorageType.Integer:
                         return WriteInteger(p, cellValue, text, out error);
@@ -255,7 +255,7 @@ namespace ParameterExchange.Core
                         return WriteElementId(doc, p, text, out error);
 
                     default:
-                        error = "Unsupported data type.";
+                        error = Strings.WriteUnsupportedType;
                         return false;
                 }
             }
@@ -290,17 +290,17 @@ namespace ParameterExchange.Core
             {
                 if (cellValue is bool b)
                 {
-                    return p.Set(b ? 1 : 0) || Fail(out error, "Revit rejected the Yes/No value.");
+                    return p.Set(b ? 1 : 0) || Fail(out error, Strings.WriteRejectedYesNo);
                 }
 
                 string normalised = text.ToLowerInvariant();
                 if (Array.Exists(Truthy, x => x == normalised))
                 {
-                    return p.Set(1) || Fail(out error, "Revit rejected the Yes/No value.");
+                    return p.Set(1) || Fail(out error, Strings.WriteRejectedYesNo);
                 }
                 if (Array.Exists(Falsy, x => x == normalised))
                 {
-                    return p.Set(0) || Fail(out error, "Revit rejected the Yes/No value.");
+                    return p.Set(0) || Fail(out error, Strings.WriteRejectedYesNo);
                 }
 
                 error = Strings.WriteExpectedYesNo(text);
@@ -314,7 +314,7 @@ namespace ParameterExchange.Core
                 return false;
             }
             // Math.Round rounds halves to even: 2.5 becomes 2 and 3.5 becomes 4.
-            return p.Set((int)Math.Round(d)) || Fail(out error, "Revit rejected the whole number.");
+            return p.Set((int)Math.Round(d)) || Fail(out error, Strings.WriteRejectedInteger);
         }
 
         private static bool WriteDouble(Document doc, Autodesk.Revit.DB.Parameter p, object cellValue, string text, out string error)
@@ -343,7 +343,7 @@ namespace ParameterExchange.Core
                 {
                     // TryParseUserString already yields internal units, so this value skips
                     // ToInternal. For example, "2.5 m" on a length becomes about 8.2021 feet.
-                    return p.Set(parsed) || Fail(out error, "Revit rejected the numeric value.");
+                    return p.Set(parsed) || Fail(out error, Strings.WriteRejectedNumber);
                 }
 
                 error = Strings.WriteUnreadableNumber(text);
@@ -353,7 +353,7 @@ namespace ParameterExchange.Core
             // The cell is in display units; the parameter wants internal units.
             // Forgetting this is the classic bug: a 2.5 cell becomes 2.5 feet.
             double internalValue = RevitCompat.ToInternal(display, unit);
-            return p.Set(internalValue) || Fail(out error, "Revit rejected the numeric value.");
+            return p.Set(internalValue) || Fail(out error, Strings.WriteRejectedNumber);
         }
 
         private static bool WriteElementId(Document doc, Autodesk.Revit.DB.Parameter p, string text, out string error)
@@ -363,7 +363,7 @@ namespace ParameterExchange.Core
             // An empty cell clears the reference instead of being reported as an error.
             if (string.IsNullOrEmpty(text))
             {
-                return p.Set(RevitCompat.InvalidId) || Fail(out error, "Could not clear the reference.");
+                return p.Set(RevitCompat.InvalidId) || Fail(out error, Strings.WriteCannotClearReference);
             }
 
             // A number is accepted too, as long as it is the id of an existing element.
@@ -375,7 +375,7 @@ namespace ParameterExchange.Core
                 // lookup, so an element named "123" can still be found.
                 if (doc.GetElement(byNumber) != null)
                 {
-                    return p.Set(byNumber) || Fail(out error, "Revit rejected the reference.");
+                    return p.Set(byNumber) || Fail(out error, Strings.WriteRejectedReference);
                 }
             }
 
