@@ -21,7 +21,7 @@ namespace ParameterExchange.Core
         /// <summary>
         /// Analizza lo schedule e restituisce una <see cref="ScheduleLinkResult"/>: supportato (con
         /// <see cref="ScheduleLinkResult.Columns"/> pieno) oppure non supportato (con
-        /// <see cref="ScheduleLinkResult.Reason"/> leggibile) — key schedule, multi-categoria, schedule
+        /// <see cref="ScheduleLinkResult.UnsupportedReason"/> leggibile) — key schedule, multi-categoria, schedule
         /// senza elementi o senza colonne riconducibili a un parametro reale. Non tocca l'I/O né
         /// il dialog — solo Revit in lettura.
         /// </summary>
@@ -39,26 +39,26 @@ namespace ParameterExchange.Core
             }
             catch
             {
-                return ScheduleLinkResult.Unsupported("This schedule couldn't be read.");
+                return ScheduleLinkResult.Unsupported(ScheduleStrings.LinkNoDefinition);
             }
             if (def == null)
-                return ScheduleLinkResult.Unsupported("This schedule couldn't be read.");
+                return ScheduleLinkResult.Unsupported(ScheduleStrings.LinkNoDefinition);
 
             // Le key schedule non sono una lista di elementi: non supportate da questo flusso.
             if (IsKeySchedule(def))
-                return ScheduleLinkResult.Unsupported("Key schedules aren't supported for export/import yet — the preview above still works.");
+                return ScheduleLinkResult.Unsupported(ScheduleStrings.LinkKeyScheduleUnsupported);
 
             // SafeCategoryId turns a failed read into InvalidElementId, so an unreadable category
             // is also reported as multi-category.
             ElementId catId = SafeCategoryId(def);
             if (catId == null || catId == ElementId.InvalidElementId)
-                return ScheduleLinkResult.Unsupported("Multi-category schedules aren't supported for export/import yet — the preview above still works.");
+                return ScheduleLinkResult.Unsupported(ScheduleStrings.LinkMultiCategoryUnsupported);
 
             // A category id that doesn't resolve in this document gets the same multi-category
             // message.
             Category category = Category.GetCategory(doc, catId);
             if (category == null)
-                return ScheduleLinkResult.Unsupported("Multi-category schedules aren't supported for export/import yet — the preview above still works.");
+                return ScheduleLinkResult.Unsupported(ScheduleStrings.LinkMultiCategoryUnsupported);
 
             // Campiona gli elementi che lo schedule mostra effettivamente (dopo i suoi filtri), non
             // tutto il documento nella categoria.
@@ -67,7 +67,7 @@ namespace ParameterExchange.Core
             // and is reported as no matching elements; the sample is never used in that case.
             int elementCount = CountElements(doc, schedule);
             if (elementCount == 0)
-                return ScheduleLinkResult.Unsupported("This schedule currently matches no elements in the model, so there's nothing to export or import.");
+                return ScheduleLinkResult.Unsupported(ScheduleStrings.LinkNoElements);
 
             // IsGrouped is the inverse of IsItemized. If IsItemized can't be read, SafeIsItemized
             // assumes itemized, so IsGrouped stays false.
@@ -132,7 +132,7 @@ namespace ParameterExchange.Core
 
             // Reached when every visible column was either skipped or a repeat.
             if (result.Columns.Count == 0)
-                return ScheduleLinkResult.Unsupported("None of this schedule's columns come from a real parameter (they're calculated, counts, or combined), so there's nothing to export or import.");
+                return ScheduleLinkResult.Unsupported(ScheduleStrings.LinkNoRealParameters);
 
             return result;
         }
