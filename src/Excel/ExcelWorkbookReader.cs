@@ -49,8 +49,8 @@ public sealed class ExcelWorkbookReader
         // used.
         if (!workbook.TryGetWorksheet(ExcelWorkbookWriter.InfoSheetName, out var ws))
         {
-            data.ReadIssues.Add(ValidationIssue.Warning("_RexlInfo", 0, "", "",
-                "Metadata sheet is missing, so this file may not come from Parameter Exchange. Reading it anyway using the key row."));
+            data.ReadIssues.Add(ValidationIssue.Warning(ExcelWorkbookWriter.InfoSheetName, 0, "", "",
+                Strings.IssueNoInfoSheet));
             return;
         }
         foreach (var row in ws.RowsUsed())
@@ -100,11 +100,11 @@ public sealed class ExcelWorkbookReader
 
         // The technical header on hidden row 2 is what makes the sheet usable: it restores the
         // exact parameter keys even if row 1 was translated or the file was re-saved by hand.
-        var keyCell = ws.Cell(ExcelWorkbookWriter.KeyRow, 1).GetString();
+        var keyCell = ws.Cell(ExcelWorkbookWriter.KeyRow, ExcelWorkbookWriter.ColUniqueId).GetString();
         if (keyCell != "#UNIQUEID")
         {
             issues.Add(ValidationIssue.Warning(ws.Name, ExcelWorkbookWriter.KeyRow, "", "",
-                "Sheet skipped: the technical header on hidden row 2 is missing. It may have been deleted."));
+                Strings.IssueNoKeyRow));
             return null;
         }
 
@@ -138,13 +138,13 @@ public sealed class ExcelWorkbookReader
         {
             // The id is trimmed, so stray spaces still link the row and still count in the
             // duplicate check.
-            var uid = ws.Cell(r, 1).GetString().Trim();
+            var uid = ws.Cell(r, ExcelWorkbookWriter.ColUniqueId).GetString().Trim();
             if (string.IsNullOrEmpty(uid))
             {
                 // Empty separator rows are normal; anything else without an id is worth flagging.
                 if (!IsRowEmpty(ws, r, lastCol))
                     issues.Add(ValidationIssue.Warning(ws.Name, r, "", "",
-                        "Row has no UniqueId, so it is not linked to any element and will be skipped. This tool updates existing elements and cannot create new ones."));
+                        Strings.IssueNoUniqueId));
                 continue;
             }
 
@@ -153,7 +153,7 @@ public sealed class ExcelWorkbookReader
             if (!seenIds.Add(uid))
             {
                 issues.Add(ValidationIssue.Error(ws.Name, r, uid, "",
-                    "Duplicate UniqueId: this row was copied. Remove the duplicate before importing."));
+                    Strings.IssueDuplicateUniqueId));
                 continue;
             }
 
@@ -165,7 +165,7 @@ public sealed class ExcelWorkbookReader
 
             // An ElementId that is missing or not a whole number becomes -1; the UniqueId is what
             // links the row.
-            row.ElementId = long.TryParse(ws.Cell(r, 2).GetString(), out var eid) ? eid : -1;
+            row.ElementId = long.TryParse(ws.Cell(r, ExcelWorkbookWriter.ColElementId).GetString(), out var eid) ? eid : -1;
 
             foreach (var col in columns)
             {
@@ -198,8 +198,7 @@ public sealed class ExcelWorkbookReader
         if (v.IsDateTime) return v.GetDateTime().ToString("d", CultureInfo.CurrentCulture);
         // Error cells such as #N/A read as null, the same as an empty cell.
         if (v.IsError) return null;
-        var text = v.GetText();
-        return text;
+        return v.GetText();
     }
 
     private static Dictionary<string, Dictionary<string, Dictionary<string, object>>> ReadBaseline(XLWorkbook workbook)

@@ -43,11 +43,11 @@ public sealed class ExcelWorkbookWriter
 
         if (payload.Definition.WriteBaseline)
         {
-            progress?.Invoke(i, payload.Sheets.Count, "Writing conflict reference data…");
+            progress?.Invoke(i, payload.Sheets.Count, Strings.StatusWritingBaseline);
             WriteBaselineSheet(workbook, payload);
         }
 
-        progress?.Invoke(payload.Sheets.Count, payload.Sheets.Count, "Saving file…");
+        progress?.Invoke(payload.Sheets.Count, payload.Sheets.Count, Strings.StatusSavingFile);
         // Sheet names in payload.Sheets must be unique and valid; Worksheets.Add rejects
         // duplicates, as ToSheetName prevents.
         workbook.SaveAs(filePath);
@@ -102,9 +102,9 @@ public sealed class ExcelWorkbookWriter
         var ws = workbook.Worksheets.Add(sheet.SheetName);
 
         // Header row: identity columns + one column per parameter.
-        ws.Cell(HeaderRow, ColUniqueId).Value = "UniqueId";
-        ws.Cell(HeaderRow, ColElementId).Value = "ElementId";
-        ws.Cell(HeaderRow, ColTypeName).Value = "Family : Type";
+        ws.Cell(HeaderRow, ColUniqueId).Value = Strings.ColumnUniqueId;
+        ws.Cell(HeaderRow, ColElementId).Value = Strings.ColumnElementId;
+        ws.Cell(HeaderRow, ColTypeName).Value = Strings.ColumnTypeName;
 
         for (int i = 0; i < sheet.Columns.Count; i++)
         {
@@ -114,13 +114,13 @@ public sealed class ExcelWorkbookWriter
             cell.Style.Fill.BackgroundColor = col.Scope == ParameterScope.Type ? TypeHeaderFill : HeaderFill;
             if (col.IsReadOnly)
             {
-                cell.GetComment().AddText("Read-only parameter. Edits in this column will be ignored on import.");
+                cell.GetComment().AddText(Strings.ReadOnlyColumnComment);
             }
         }
 
         // With no parameter columns this range ends at column C, covering only the identity
         // headers.
-        var headerRange = ws.Range(HeaderRow, 1, HeaderRow, FirstParamColumn + sheet.Columns.Count - 1);
+        var headerRange = ws.Range(HeaderRow, ColUniqueId, HeaderRow, FirstParamColumn + sheet.Columns.Count - 1);
         headerRange.Style.Font.Bold = true;
         headerRange.Style.Font.FontColor = XLColor.White;
         headerRange.Style.Alignment.WrapText = true;
@@ -195,7 +195,7 @@ public sealed class ExcelWorkbookWriter
 
         ws.SheetView.FreezeRows(1);
         // Three frozen columns keep the identity columns A to C in place when scrolling.
-        ws.SheetView.FreezeColumns(3); // UniqueId / ElementId / Type name stay visible
+        ws.SheetView.FreezeColumns(ColTypeName); // UniqueId / ElementId / Type name stay visible
         ws.Range(1, 1, lastRow, lastCol).SetAutoFilter();
 
         // Column A is the row identity: hidden, locked.
@@ -205,7 +205,7 @@ public sealed class ExcelWorkbookWriter
         ws.Column(ColTypeName).Width = 38;
 
         // Act as locked context: grayed out.
-        var idRange = ws.Range(FirstDataRow, 2, lastRow, 3);
+        var idRange = ws.Range(FirstDataRow, ColElementId, lastRow, ColTypeName);
         idRange.Style.Fill.BackgroundColor = LockedFill;
         idRange.Style.Font.FontColor = XLColor.FromArgb(90, 90, 90);
 
@@ -237,7 +237,7 @@ public sealed class ExcelWorkbookWriter
                 ws.Range(FirstDataRow, FirstParamColumn + x.index, lastRow, FirstParamColumn + x.index)
                     .Style.Protection.SetLocked(false);
         }
-        ((IXLSheetProtection)ws.Protect(XLProtectionAlgorithm.Algorithm.SimpleHash))
+        ws.Protect(XLProtectionAlgorithm.Algorithm.SimpleHash)
             .AllowElement(XLSheetProtectionElements.AutoFilter | XLSheetProtectionElements.SelectUnlockedCells, true);
     }
 }
