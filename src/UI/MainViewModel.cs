@@ -14,7 +14,7 @@ using DalviRo.Licensing;
 using Microsoft.Win32;
 using ParameterExchange.Core;
 using ParameterExchange.Excel;
-using DI = System.IO;
+using System.IO;
 
 namespace ParameterExchange.UI
 {
@@ -26,7 +26,7 @@ namespace ParameterExchange.UI
         private readonly UIDocument _uiDoc;
         private readonly Document _doc;
 
-        private string _statusMessage = "Pick one or more categories to begin.";
+        private string _statusMessage = Strings.StatusStart;
         private string _statusKind = "Idle";
         private double _progressValue;
         private bool _progressIndeterminate;
@@ -230,7 +230,7 @@ namespace ParameterExchange.UI
 
         private void LoadCategories()
         {
-            SetStatus("Reading model categories…", "Busy");
+            SetStatus(Strings.StatusReadingCategories, "Busy");
             Categories.Clear();
             var found = CategoryService.GetPopulatedCategories(_doc, ActiveViewOnly);
             foreach (var info in found)
@@ -255,12 +255,12 @@ namespace ParameterExchange.UI
             if (categoryIds.Count == 0)
             {
                 Parameters.Clear();
-                SetStatus("No category selected.", "Idle");
+                SetStatus(Strings.StatusNoCategorySelected, "Idle");
                 Raise(nameof(HasSelection));
                 return;
             }
 
-            SetStatus("Finding available parameters…", "Busy");
+            SetStatus(Strings.StatusFindingParameters, "Busy");
 
             // Remember what was ticked so switching categories keeps your choices.
             var previouslySelected = new HashSet<string>(
@@ -309,14 +309,14 @@ namespace ParameterExchange.UI
 
         private async Task RefreshPreviewAsync()
         {
-            var payload = await RunExtractionAsync("Building preview…");
+            var payload = await RunExtractionAsync(Strings.StatusBuildingPreview);
             if (payload == null) return;
             // The preview grid holds at most 500 rows, but the row count and status use the full
             // total so the user sees how many rows exist; the flag tells the message when rows
             // were left out.
-            PreviewData = BuildPreviewTable(payload, maxRows: 500).DefaultView;
+            PreviewData = BuildPreviewTable(payload, maxRows: ScheduleExportViewModel.PreviewRowLimit).DefaultView;
             PreviewRowCount = payload.TotalRows;
-            SetStatus(Strings.StatusReadyToExport(payload.TotalRows, payload.TotalRows > 500),
+            SetStatus(Strings.StatusReadyToExport(payload.TotalRows, payload.TotalRows > ScheduleExportViewModel.PreviewRowLimit),
                       payload.TotalRows == 0 ? "Warning" : "Success");
         }
 
@@ -325,7 +325,7 @@ namespace ParameterExchange.UI
             var table = new DataTable();
             table.Columns.Add("Category");
             table.Columns.Add("Id", typeof(long));
-            table.Columns.Add("Family : Type");
+            table.Columns.Add(Strings.ColumnTypeName);
 
             var columns = new List<ParameterDescriptor>();
             foreach (var sheet in payload.Sheets)
@@ -371,8 +371,8 @@ namespace ParameterExchange.UI
         {
             var dialog = new SaveFileDialog
             {
-                Title = "Export parameters to Excel",
-                Filter = "Excel workbook (*.xlsx)|*.xlsx",
+                Title = Strings.SaveDialogTitle,
+                Filter = Strings.ExcelFilter,
                 FileName = SuggestFileName(),
                 AddExtension = true,
             };
@@ -380,13 +380,13 @@ namespace ParameterExchange.UI
             // no extraction.
             if (dialog.ShowDialog() != true) return;
 
-            var payload = await RunExtractionAsync("Reading the model…");
+            var payload = await RunExtractionAsync(Strings.StatusReadingModel);
             if (payload == null) return;
             // An empty result creates no file, so an existing workbook at the chosen path is left
             // as it was.
             if (payload.TotalRows == 0)
             {
-                SetStatus("No elements match the selection, so no file was created.", "Warning");
+                SetStatus(Strings.StatusNoElementsMatch, "Warning");
                 return;
             }
 
@@ -394,7 +394,7 @@ namespace ParameterExchange.UI
             {
                 IsBusy = true;
                 ProgressIndeterminate = true;
-                SetStatus("Writing the Excel file…", "Busy");
+                SetStatus(Strings.StatusWritingExcel, "Busy");
 
                 var writer = new ExcelWorkbookWriter();
                 string path = dialog.FileName;
@@ -412,16 +412,16 @@ namespace ParameterExchange.UI
                 await Task.Run(() => writer.Write(toWrite, path));
 
                 ExcelPath = path;
-                PreviewData = BuildPreviewTable(payload, 500).DefaultView;
+                PreviewData = BuildPreviewTable(payload, ScheduleExportViewModel.PreviewRowLimit).DefaultView;
                 PreviewRowCount = payload.TotalRows;
                 // The status reports the allowed row count, which can be lower than TotalRows when
                 // the plan caps the export.
-                SetStatus(Strings.StatusExported(allowance.Allowed, DI.Path.GetFileName(path)), "Success");
+                SetStatus(Strings.StatusExported(allowance.Allowed, Path.GetFileName(path)), "Success");
                 if (allowance.IsTruncated) TrialLimitNotice.Show(OwnerWindow, allowance.Message);
             }
-            catch (DI.IOException)
+            catch (IOException)
             {
-                SetStatus("The file is open in Excel. Close it and try again.", "Error");
+                SetStatus(Strings.StatusFileLocked, "Error");
             }
             catch (Exception ex)
             {
@@ -443,7 +443,7 @@ namespace ParameterExchange.UI
             // has already been set.
             if (categoryIds.Count == 0 || selectedParameters.Count == 0)
             {
-                SetStatus("Select at least one category and one parameter.", "Warning");
+                SetStatus(Strings.StatusSelectSomething, "Warning");
                 return null;
             }
 
@@ -491,8 +491,8 @@ namespace ParameterExchange.UI
         {
             var dialog = new OpenFileDialog
             {
-                Title = "Import parameters from Excel",
-                Filter = "Excel workbook (*.xlsx)|*.xlsx",
+                Title = Strings.OpenDialogTitle,
+                Filter = Strings.ExcelFilter,
                 FileName = ExcelPath,
             };
             if (dialog.ShowDialog() != true) return;
@@ -505,7 +505,7 @@ namespace ParameterExchange.UI
             {
                 IsBusy = true;
                 ProgressIndeterminate = true;
-                SetStatus("Reading the Excel file…", "Busy");
+                SetStatus(Strings.StatusReadingExcel, "Busy");
                 string path = dialog.FileName;
                 var reader = new ExcelWorkbookReader();
                 // The workbook is parsed on a worker thread. Comparing it with the model and
@@ -513,9 +513,9 @@ namespace ParameterExchange.UI
                 workbook = await Task.Run(() => reader.Read(path));
                 ExcelPath = path;
             }
-            catch (DI.IOException)
+            catch (IOException)
             {
-                SetStatus("The file is open in Excel. Close it and try again.", "Error");
+                SetStatus(Strings.StatusFileLocked, "Error");
                 IsBusy = false;
                 ProgressIndeterminate = false;
                 return;
@@ -537,7 +537,7 @@ namespace ParameterExchange.UI
 
             try
             {
-                SetStatus("Comparing with the model…", "Busy");
+                SetStatus(Strings.StatusComparing, "Busy");
                 await Task.Yield();
                 var engine = new ImportEngine(_doc) { RollbackOnError = RollbackOnError };
                 // The conflict policy is read when the import runs, so changing the checkbox
@@ -551,7 +551,7 @@ namespace ParameterExchange.UI
                 // a warning only when the preview found errors.
                 if (preview.Changes.Count == 0)
                 {
-                    SetStatus("Nothing to apply: the file matches the model.",
+                    SetStatus(Strings.StatusNoChanges,
                               preview.ErrorCount > 0 ? "Warning" : "Success");
                     return;
                 }
@@ -560,11 +560,11 @@ namespace ParameterExchange.UI
                 // Closing the dialog counts as cancel.
                 if (!ConfirmApply(preview))
                 {
-                    SetStatus("Import cancelled. Nothing was written to the model.", "Idle");
+                    SetStatus(Strings.StatusImportCancelled, "Idle");
                     return;
                 }
 
-                SetStatus("Updating parameters…", "Busy");
+                SetStatus(Strings.StatusUpdating, "Busy");
                 await Task.Yield();
                 // The same engine and preview are passed to Apply, so the policy and rollback
                 // setting from the preview stay in force.
@@ -598,7 +598,7 @@ namespace ParameterExchange.UI
 
         private bool ConfirmApply(ImportResult preview)
         {
-            var dialog = new TaskDialog("Apply changes?")
+            var dialog = new TaskDialog(Strings.ConfirmTitle)
             {
                 MainInstruction = Strings.ConfirmInstruction(preview.Changes.Count),
                 MainContent = Strings.ConfirmDetails(
@@ -606,8 +606,8 @@ namespace ParameterExchange.UI
                     preview.ErrorCount, preview.WarningCount),
                 CommonButtons = TaskDialogCommonButtons.None,
             };
-            dialog.AddCommandLink(TaskDialogCommandLinkId.CommandLink1, "Apply to the model");
-            dialog.AddCommandLink(TaskDialogCommandLinkId.CommandLink2, "Cancel and review the report");
+            dialog.AddCommandLink(TaskDialogCommandLinkId.CommandLink1, Strings.ConfirmApply);
+            dialog.AddCommandLink(TaskDialogCommandLinkId.CommandLink2, Strings.ConfirmCancel);
             return dialog.Show() == TaskDialogResult.CommandLink1;
         }
 
@@ -700,7 +700,7 @@ namespace ParameterExchange.UI
                 var presets = LinkDefinitionStore.LoadAll();
                 if (presets.Count == 0)
                 {
-                    SetStatus("No saved presets yet. Save one first with \"Save preset\".", "Warning");
+                    SetStatus(Strings.StatusNoPresets, "Warning");
                     return;
                 }
                 var picker = new PresetPickerWindow(presets);
@@ -760,7 +760,7 @@ namespace ParameterExchange.UI
         {
             // Characters that are not allowed in file names become underscores, so a title like
             // "A/B" gives "A_B_parameters_20240101_0930.xlsx".
-            var name = new string(_doc.Title.Select(c => DI.Path.GetInvalidFileNameChars().Contains(c) ? '_' : c).ToArray());
+            var name = new string(_doc.Title.Select(c => Path.GetInvalidFileNameChars().Contains(c) ? '_' : c).ToArray());
             return name + "_parameters_" + DateTime.Now.ToString("yyyyMMdd_HHmm") + ".xlsx";
         }
 
