@@ -43,7 +43,7 @@ namespace ParameterExchange.UI
         private ScheduleInfo _selectedSchedule;
         private ScheduleLinkResult _linkAnalysis;
         private DataView _previewData;
-        private string _statusMessage = "Pick a schedule to see its contents.";
+        private string _statusMessage = ScheduleStrings.StatusStart;
         private string _statusKind = "Idle";
         private bool _isBusy;
         private bool _progressIndeterminate;
@@ -210,7 +210,7 @@ namespace ParameterExchange.UI
             try
             {
                 IsBusy = true;
-                SetStatus("Looking for schedules…", "Busy");
+                SetStatus(ScheduleStrings.StatusLoadingSchedules, "Busy");
 
                 // Only the id is remembered, because the list is rebuilt with new ScheduleInfo
                 // objects. Using -1 when nothing was selected means no schedule can match.
@@ -226,7 +226,7 @@ namespace ParameterExchange.UI
                 {
                     SelectedSchedule = null;
                     ClearSelection();
-                    SetStatus("This model has no schedules yet. Create one in Revit, then reload the list.",
+                    SetStatus(ScheduleStrings.StatusNoSchedules,
                               "Warning");
                     return;
                 }
@@ -292,7 +292,7 @@ namespace ParameterExchange.UI
                 if (schedule == null)
                 {
                     ClearSelection();
-                    SetStatus("That schedule is no longer in the model. Reload the list to refresh it.", "Warning");
+                    SetStatus(ScheduleStrings.StatusScheduleGone, "Warning");
                     return;
                 }
 
@@ -312,7 +312,7 @@ namespace ParameterExchange.UI
 
                 if (TotalRowCount == 0)
                 {
-                    SetStatus("The schedule has no rows: its filters exclude everything in the model.", "Warning");
+                    SetStatus(ScheduleStrings.StatusEmptySchedule, "Warning");
                 }
                 else
                 {
@@ -361,10 +361,7 @@ namespace ParameterExchange.UI
             if (analysis.SkippedColumns.Count > 0)
                 notes.Add(ScheduleStrings.LinkSkippedColumns(analysis.SkippedColumns));
             if (analysis.IsGrouped)
-                notes.Add(
-                    "This schedule is grouped in Revit. " +
-                    "The file lists one row per model element instead of per group, " +
-                    "so values can be edited individually.");
+                notes.Add(ScheduleStrings.LinkGroupedNote);
             return string.Join("  ", notes);
         }
 
@@ -428,8 +425,8 @@ namespace ParameterExchange.UI
 
             var dialog = new SaveFileDialog
             {
-                Title = "Export schedule to Excel",
-                Filter = "Excel workbook (*.xlsx)|*.xlsx",
+                Title = ScheduleStrings.SaveDialogTitle,
+                Filter = Strings.ExcelFilter,
                 FileName = SuggestFileName(),
                 AddExtension = true
             };
@@ -451,7 +448,7 @@ namespace ParameterExchange.UI
                 ViewSchedule schedule = ScheduleService.Resolve(_doc, _selectedSchedule.Id);
                 if (schedule == null)
                 {
-                    SetStatus("That schedule is no longer in the model. Reload the list to refresh it.", "Warning");
+                    SetStatus(ScheduleStrings.StatusScheduleGone, "Warning");
                     return;
                 }
 
@@ -479,7 +476,7 @@ namespace ParameterExchange.UI
             // user has already picked a path.
             if (payload.TotalRows == 0)
             {
-                SetStatus("The schedule has no rows: its filters exclude everything in the model.", "Warning");
+                SetStatus(ScheduleStrings.StatusEmptySchedule, "Warning");
                 return;
             }
 
@@ -487,7 +484,7 @@ namespace ParameterExchange.UI
             {
                 IsBusy = true;
                 ProgressIndeterminate = true;
-                SetStatus("Writing the Excel file…", "Busy");
+                SetStatus(ScheduleStrings.StatusWritingExcel, "Busy");
 
                 var writer = new ExcelWorkbookWriter();
                 string path = dialog.FileName;
@@ -509,7 +506,7 @@ namespace ParameterExchange.UI
             }
             catch (IOException)
             {
-                SetStatus("The file is open in Excel. Close it and try again.", "Error");
+                SetStatus(ScheduleStrings.StatusFileLocked, "Error");
             }
             catch (Exception ex)
             {
@@ -547,8 +544,8 @@ namespace ParameterExchange.UI
         {
             var dialog = new OpenFileDialog
             {
-                Title = "Import parameters from Excel",
-                Filter = "Excel workbook (*.xlsx)|*.xlsx",
+                Title = Strings.OpenDialogTitle,
+                Filter = Strings.ExcelFilter,
                 FileName = ExcelPath
             };
             if (dialog.ShowDialog() != true) return;
@@ -561,7 +558,7 @@ namespace ParameterExchange.UI
             {
                 IsBusy = true;
                 ProgressIndeterminate = true;
-                SetStatus("Reading the Excel file…", "Busy");
+                SetStatus(Strings.StatusReadingExcel, "Busy");
 
                 string path = dialog.FileName;
                 var reader = new ExcelWorkbookReader();
@@ -572,7 +569,7 @@ namespace ParameterExchange.UI
             }
             catch (IOException)
             {
-                SetStatus("The file is open in Excel. Close it and try again.", "Error");
+                SetStatus(ScheduleStrings.StatusFileLocked, "Error");
                 // IsBusy is cleared by hand on these early returns, because this try has no
                 // finally that resets it. Only the second block's finally does that.
                 IsBusy = false;
@@ -595,7 +592,7 @@ namespace ParameterExchange.UI
 
             try
             {
-                SetStatus("Comparing with the model…", "Busy");
+                SetStatus(Strings.StatusComparing, "Busy");
                 await Task.Yield();
 
                 var engine = new ImportEngine(_doc)
@@ -617,18 +614,18 @@ namespace ParameterExchange.UI
                 // status is still a warning if the preview found errors.
                 if (preview.Changes.Count == 0)
                 {
-                    SetStatus("Nothing to apply: the file matches the model.",
+                    SetStatus(Strings.StatusNoChanges,
                               preview.ErrorCount > 0 ? "Warning" : "Success");
                     return;
                 }
 
                 if (!ConfirmApply(preview))
                 {
-                    SetStatus("Import cancelled. Nothing was written to the model.", "Idle");
+                    SetStatus(Strings.StatusImportCancelled, "Idle");
                     return;
                 }
 
-                SetStatus("Updating parameters…", "Busy");
+                SetStatus(Strings.StatusUpdating, "Busy");
                 await Task.Yield();
                 // Apply receives the preview as well as the workbook, so what is written is what
                 // was confirmed.
@@ -671,7 +668,7 @@ namespace ParameterExchange.UI
 
         private bool ConfirmApply(ImportResult preview)
         {
-            var dialog = new TaskDialog("Apply changes?")
+            var dialog = new TaskDialog(Strings.ConfirmTitle)
             {
                 MainInstruction = Strings.ConfirmInstruction(preview.Changes.Count),
                 MainContent = Strings.ConfirmDetails(preview.ElementsMatched,
@@ -680,8 +677,8 @@ namespace ParameterExchange.UI
                                                      preview.WarningCount),
                 CommonButtons = TaskDialogCommonButtons.None
             };
-            dialog.AddCommandLink(TaskDialogCommandLinkId.CommandLink1, "Apply to the model");
-            dialog.AddCommandLink(TaskDialogCommandLinkId.CommandLink2, "Cancel and review the report");
+            dialog.AddCommandLink(TaskDialogCommandLinkId.CommandLink1, Strings.ConfirmApply);
+            dialog.AddCommandLink(TaskDialogCommandLinkId.CommandLink2, Strings.ConfirmCancel);
             return dialog.Show() == TaskDialogResult.CommandLink1;
         }
 
@@ -732,8 +729,7 @@ namespace ParameterExchange.UI
                 return;
             }
 
-            Autodesk.Revit.UI.Selection.Selection selection = _uiDoc.Selection;
-            selection.SetElementIds(new List<Autodesk.Revit.DB.ElementId> { id });
+            _uiDoc.Selection.SetElementIds(new List<Autodesk.Revit.DB.ElementId> { id });
             _uiDoc.ShowElements(id);
         }
 
