@@ -26,7 +26,7 @@ namespace ParameterExchange.UI
             _viewModel.OwnerWindow = this;
             DataContext = _viewModel;
 
-            Title = "Schedule export — Parameter Exchange";
+            Title = ScheduleStrings.WindowTitle;
             Width = 1040;
             Height = 700;
             MinWidth = 760;
@@ -49,7 +49,7 @@ namespace ParameterExchange.UI
             // A failure while loading is logged and shown in a dialog rather than thrown, so the
             // window stays open with whatever state it reached.
             try { _viewModel.Initialize(); }
-            catch (Exception ex) { MainWindow.LogException("ScheduleExportWindow", ex); TaskDialog.Show("Parameter Exchange", ex.ToString()); }
+            catch (Exception ex) { MainWindow.LogException("ScheduleExportWindow", ex); TaskDialog.Show(Strings.ProductTitle, ex.ToString()); }
         }
 
         // ========================================================================
@@ -66,7 +66,7 @@ namespace ParameterExchange.UI
             root.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto }); // options
             root.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto }); // status
 
-            UIElement header = BuildHeader("SCHEDULE EXPORT");
+            UIElement header = BuildHeader(ScheduleStrings.HeaderEyebrow);
             Grid.SetRow(header, 0);
             root.Children.Add(header);
 
@@ -121,7 +121,7 @@ namespace ParameterExchange.UI
         private UIElement BuildPickerPanel()
         {
             var panel = new StackPanel { Margin = new Thickness(12, 12, 12, 0) };
-            panel.Children.Add(Eyebrow("1 · SCHEDULE"));
+            panel.Children.Add(Eyebrow(ScheduleStrings.PickerEyebrow));
 
             var row = new Grid();
             row.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
@@ -130,7 +130,7 @@ namespace ParameterExchange.UI
             var combo = new ComboBox
             {
                 ItemTemplate = ScheduleTemplate(),
-                ToolTip = "Every schedule in the current model, view templates excluded.",
+                ToolTip = ScheduleStrings.PickerToolTip,
                 Padding = new Thickness(6, 4, 6, 4),
                 BorderBrush = Line,
                 Background = Surface,
@@ -144,7 +144,7 @@ namespace ParameterExchange.UI
             combo.SetBinding(Selector.SelectedItemProperty, new Binding("SelectedSchedule") { Mode = BindingMode.TwoWay });
             row.Children.Add(combo);
 
-            var reload = HeaderlessButton("Reload list", "ReloadCommand");
+            var reload = HeaderlessButton(ScheduleStrings.ReloadButton, "ReloadCommand");
             reload.Margin = new Thickness(8, 0, 0, 0);
             Grid.SetColumn(reload, 1);
             // Reload sits in the auto-sized column so it keeps its natural width while the combo
@@ -392,7 +392,7 @@ namespace ParameterExchange.UI
             inner.Children.Add(messages);
 
             var buttons = new StackPanel { Orientation = Orientation.Horizontal };
-            var export = HeaderlessButton("Export to Excel", "ExportCommand");
+            var export = HeaderlessButton(ScheduleStrings.ExportButton, "ExportCommand");
             // Export is styled as the primary action. Import and Close keep the plain outlined
             // look.
             export.Background = Accent;
@@ -403,7 +403,7 @@ namespace ParameterExchange.UI
             export.Margin = new Thickness(0, 0, 8, 0);
             buttons.Children.Add(export);
 
-            var import = HeaderlessButton("Import from Excel", "ImportCommand");
+            var import = HeaderlessButton(ScheduleStrings.ImportButton, "ImportCommand");
             import.FontWeight = FontWeights.SemiBold;
             import.Padding = new Thickness(20, 7, 20, 7);
             import.Margin = new Thickness(0, 0, 8, 0);
@@ -411,7 +411,7 @@ namespace ParameterExchange.UI
 
             var close = new Button
             {
-                Content = "Close",
+                Content = ScheduleStrings.CloseButton,
                 Padding = new Thickness(20, 7, 20, 7),
                 Background = Brushes.Transparent,
                 BorderBrush = Line,
@@ -515,11 +515,6 @@ namespace ParameterExchange.UI
         internal static readonly Brush Warning = Frozen(178, 107, 0);
         internal static readonly Brush Danger = Frozen(179, 38, 30);
         internal static readonly Brush Neutral = Frozen(195, 203, 208);
-
-        private static readonly DependencyProperty ToggleButtonIsCheckedProperty = ToggleButton.IsCheckedProperty;
-        private static readonly DependencyProperty ButtonBase_CommandProperty = ButtonBase.CommandProperty;
-        private static readonly DependencyProperty RangeBase_ValueProperty = RangeBase.ValueProperty;
-        private static readonly DependencyProperty Selector_SelectedItemProperty = Selector.SelectedItemProperty;
 
         /// <summary>
         /// Frozen brushes cannot change, so the static palette can be shared by every window and
