@@ -26,11 +26,11 @@ namespace ParameterExchange.Core
             foreach (Element e in CategoryService.BuildCollector(doc, categoryIds, activeViewOnly))
             {
                 ElementId typeId = e.GetTypeId();
-                long longType = RevitCompat.IdValue(typeId);
+                long typeIdValue = RevitCompat.IdValue(typeId);
 
                 // One element per type is enough to see that type's parameters. Elements without a
                 // type all share one id value, so only the first of them is sampled.
-                if (!seenTypes.Add(longType))
+                if (!seenTypes.Add(typeIdValue))
                 {
                     continue;
                 }

@@ -113,11 +113,11 @@ namespace ParameterExchange.UI
                 var first = categories[0];
                 // Only the first category is passed in, as a one-element id array, to keep the
                 // test small.
-                var params_ = ParameterDiscoveryService.Discover(doc, new long[] { first.Id }, false);
+                var parameters = ParameterDiscoveryService.Discover(doc, new long[] { first.Id }, false);
 
-                Write("Fase 3 OK — parametri trovati su '" + first.Name + "': " + params_.Count);
+                Write("Fase 3 OK — parametri trovati su '" + first.Name + "': " + parameters.Count);
                 shown = 0;
-                foreach (var p in params_)
+                foreach (var p in parameters)
                 {
                     Write("   " + p.Name + "  [" + p.Scope + " / " + p.Storage + "]");
                     if (++shown >= 15) { Write("   …"); break; }
